@@ -1,0 +1,40 @@
+using Torritix.DordeTor.Client.DomainModel;
+using Torritix.DordeTor.Client.Diagnostics;
+using Torritix.DordeTor.Client.Logger;
+using Torritix.DordeTor.Client.MessageRouter;
+using Torritix.DordeTor.Client.MessageRouter.Handler;
+using Torritix.DordeTor.Client.Plugin.SoftwareRemediation.PluginHelper;
+using Torritix.DordeTor.Client.Plugin.SoftwareRemediation.Interface;
+using System.Runtime.Versioning;
+using Torritix.DordeTor.Client.Utilities.FlowStepsHelper;
+
+
+namespace Torritix.DordeTor.Client.Plugin.SoftwareRemediation.Api
+{
+    [SupportedOSPlatform("windows")]
+    internal class DIY1Api: BaseHandler
+    {
+
+        private static readonly ILogger logger = LogManager.GetLogger(typeof(DIY1Api));
+
+        private readonly IFlowManager _flowManager;
+
+        public DIY1Api(IFlowManager flowManager, IMessageRouterManager messageRouterManager) : base(messageRouterManager)
+        {
+            _flowManager = flowManager;
+        }
+
+        public override void Invoke(BaseCommand message)
+        {
+            List<IFlowStep> retreivingFlow = new()
+            {
+                new FlowStep(ESreFlowSteps.LaunchSREFlow.ToString(),new BaseCommand { MessageId = SoftwareDiagsCommandTable.DIY1LaunchSreFlowCommand.MessageID, Command = SoftwareDiagsCommandTable.DIY1LaunchSreFlowCommand.Command},300), // Launch SRE
+                new FlowStep(ESreFlowSteps.TroubleshootFlow.ToString(),new BaseCommand{MessageId = SoftwareDiagsCommandTable.DIY1TroubleshootFlowCommand.MessageID, Command = SoftwareDiagsCommandTable.DIY1TroubleshootFlowCommand.Command},300),// Troubleshoot Flow
+            };
+
+            var retreivingFlowSteps = retreivingFlow;
+            _flowManager.Start(retreivingFlowSteps, MessageRouter, false);
+            logger.Info("Execution process initiated for the message id: " + message.MessageId + " and command: " + message.Command);
+        }
+    }
+}

@@ -1,0 +1,35 @@
+using Torritix.DordeTor.Client.DomainModel;
+using Torritix.DordeTor.Client.MessageRouter.Handler;
+using Torritix.DordeTor.Client.Diagnostics;
+using Torritix.DordeTor.Client.Logger;
+using Torritix.DordeTor.Client.MessageRouter;
+using Torritix.DordeTor.Client.Plugin.SoftwareRemediation.PluginHelper;
+using Torritix.DordeTor.Client.Utilities.FlowStepsHelper;
+using System.Runtime.Versioning;
+
+namespace Torritix.DordeTor.Client.Plugin.SoftwareRemediation.Api
+{
+    [SupportedOSPlatform("windows")]
+    internal class DIY1WirelessApi: BaseHandler
+    {
+        private static readonly ILogger logger = LogManager.GetLogger(typeof(DIY1WirelessApi));
+        private readonly IFlowManager _flowManager;
+
+        public DIY1WirelessApi(IFlowManager flowManager, IMessageRouterManager messageRouterManager) : base(messageRouterManager)
+        {
+            _flowManager = flowManager;
+        }
+
+        public override void Invoke(BaseCommand message)
+        {
+            List<IFlowStep> wirelessFlow = new()
+            {
+                new FlowStep(ESreFlowSteps.TroubleshootFlow.ToString(),new BaseCommand { MessageId = SoftwareDiagsCommandTable.DIY1TroubleshootWirelessFlowCommand.MessageID, Command = SoftwareDiagsCommandTable.DIY1TroubleshootWirelessFlowCommand.Command},300), // Troubleshoot Wireless
+            };
+
+            var retreivingFlowSteps = wirelessFlow;
+            _flowManager.Start(retreivingFlowSteps, MessageRouter, false);
+            logger.Info("Execution process initiated for the message id: " + message.MessageId + " and command: " + message.Command);
+        }
+    }
+}

@@ -1,0 +1,27 @@
+using Torritix.DordeTor.Client.DomainModel;
+using Torritix.DordeTor.Client.Logger;
+using Torritix.DordeTor.Client.MessageRouter;
+using Torritix.DordeTor.Client.MessageRouter.Handler;
+using Torritix.DordeTor.Client.Plugin.SoftwareRemediation.Interface;
+using System.Runtime.Versioning;
+
+namespace Torritix.DordeTor.Client.Plugin.SoftwareRemediation.Api
+{
+    [SupportedOSPlatform("windows")]
+    internal class DIY20FlowApi: BaseHandler
+    {
+        private static readonly ILogger logger = LogManager.GetLogger(typeof(DIY20FlowApi));
+
+        private readonly IFlowApiHelper _flowApiHelper;
+        public DIY20FlowApi(IMessageRouterManager messageRouterManager, IFlowApiHelper flowApiHelper) : base(messageRouterManager)
+        {
+            _flowApiHelper = flowApiHelper;
+        }
+
+        public override void Invoke(BaseCommand message)
+        {
+            logger.Debug("DIY20FlowApi called.");
+            _flowApiHelper.ProcessCommand(MessageRouter, message);
+        }
+    }
+}
