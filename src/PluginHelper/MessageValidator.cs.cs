@@ -4,7 +4,6 @@ namespace Torritix.DordeTor.Client.Plugin.SoftwareRemediation.PluginHelper
     using DomainModel;
     using Interface;
     using Torritix.DordeTor.Client.Logger;
-    using Torritix.DordeTor.Client.SoftwareRemediation.EventHandler;
 
     [SupportedOSPlatform("windows")]
     internal static class MessageValidator

@@ -1,12 +1,8 @@
 using Torritix.DordeTor.Client.DomainModel;
 using Torritix.DordeTor.Client.Logger;
-using Torritix.DordeTor.Client.Plugin.SoftwareRemediation.DatabaseHelper;
 using Torritix.DordeTor.Client.Plugin.SoftwareRemediation.Interface;
 using Torritix.DordeTor.Client.Plugin.SoftwareRemediation.PluginHelper;
-using Torritix.DordeTor.Client.Plugin.SoftwareRemediation.SreFlow;
-using Torritix.DordeTor.Client.Preference;
 using Torritix.DordeTor.Client.ServiceRegistry;
-using Torritix.DordeTor.Client.SoftwareRemediation.EventHandler;
 using Torritix.DordeTor.Client.Utilities;
 using Torritix.DordeTor.Client.WebSocketServer;
 

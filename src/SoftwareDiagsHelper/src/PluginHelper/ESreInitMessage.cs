@@ -79,5 +79,10 @@ namespace Torritix.DordeTor.Client.Plugin.SoftwareRemediation.PluginHelper
         /// Represents the hash lookup URL
         /// </summary>
         HashLookupURL,
+
+        /// <summary>
+        /// Represents whether the EULA is accepted
+        /// </summary>
+        IsEulaAccepted,
     }
 }
