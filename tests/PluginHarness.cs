@@ -20,6 +20,7 @@ namespace SreDiagnostics.Tests;
 internal sealed class PluginHarness : IDisposable
 {
     private readonly List<MessageResponse> _messages = new();
+    private readonly string _transcript = Path.GetTempFileName();
 
     public PluginHarness(object scenario = null, Action<HostSettings> configure = null)
     {
@@ -27,6 +28,7 @@ internal sealed class PluginHarness : IDisposable
         string scenarioPath = Path.GetTempFileName();
         File.WriteAllText(scenarioPath, JsonSerializer.Serialize(scenario ?? new { }));
         Environment.SetEnvironmentVariable("SRE_SCENARIO", scenarioPath);
+        Environment.SetEnvironmentVariable("SRE_TRANSCRIPT", _transcript);
         var settings = new HostSettings();
         configure?.Invoke(settings);
         Agent = new StandInAgent(settings);
@@ -43,6 +45,16 @@ internal sealed class PluginHarness : IDisposable
 
     public List<MessageResponse> Messages { get { lock (_messages) { return _messages.ToList(); } } }
     public List<SreResponseData> Data => Messages.Select(message => (SreResponseData)message.ResponseData).ToList();
+
+    /// <summary>What the SRE stand-in received from the plug-in, in order.</summary>
+    public List<JsonElement> Sent =>
+        File.ReadAllLines(_transcript).Select(line => JsonDocument.Parse(line).RootElement).ToList();
+
+    /// <summary>The commands the plug-in sent to the SRE, as "MessageID/Command".</summary>
+    public List<string> SentCommands => Sent
+        .Where(message => message.GetProperty("MetaData").GetProperty("MessageType").GetString() == "Command")
+        .Select(message => $"{message.GetProperty("MessageHeader").GetProperty("MessageID")}/{message.GetProperty("MessageHeader").GetProperty("Command")}")
+        .ToList();
 
     public static SoftwareScanRequest Request(string scanId, string type = null) => new()
     {

@@ -1,4 +1,4 @@
-// Stand-in for the SRE (Software Remediation Engine), which is not to be had here: it connects to the plug-in's WebSocket, sends Init/SRE and answers each command from the scenario file named by SRE_SCENARIO.
+// Stand-in for the SRE (Software Remediation Engine), which is not to be had here: it connects to the plug-in's WebSocket, sends Init/SRE and answers each command from the scenario file named by SRE_SCENARIO (a reply's Progress is sent as given, null when absent).
 using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -19,6 +19,8 @@ if (!string.IsNullOrEmpty(scenarioPath))
     Log($"scenario {scenarioPath}: {scenario.Count} entries");
 }
 
+// With SRE_TRANSCRIPT set, every message received is appended to that file, one JSON per line.
+string transcript = Environment.GetEnvironmentVariable("SRE_TRANSCRIPT");
 var socket = new ClientWebSocket();
 var sendLock = new SemaphoreSlim(1, 1);
 try
@@ -68,6 +70,7 @@ while (true)
     string id = message?["MessageHeader"]?["MessageID"]?.ToString() ?? "";
     string command = message?["MessageHeader"]?["Command"]?.ToString() ?? "";
     Log($"<- {id}/{command} ({type})");
+    if (transcript != null) File.AppendAllText(transcript, text + "\n");
     if (type == "Response") continue;
 
     if (command == "ShutDownSRE")
@@ -119,7 +122,7 @@ async Task Send(string id, string command, JsonNode message, JsonNode progress, 
         ["MessageHeader"] = new JsonObject
         {
             ["MessageID"] = id, ["Command"] = command, ["Status"] = true,
-            ["Message"] = message?.DeepClone() ?? new JsonObject(), ["Progress"] = progress?.DeepClone() ?? new JsonObject(),
+            ["Message"] = message?.DeepClone() ?? new JsonObject(), ["Progress"] = progress?.DeepClone(),
             ["ErrorDetails"] = errorDetails?.DeepClone()
         },
         ["MessageDetails"] = details?.DeepClone() ?? new JsonArray()
