@@ -5,6 +5,7 @@ using System.Collections.Concurrent;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Microsoft.Extensions.DependencyInjection;
+using Torritix.DordeTor.Client.Diagnostics;
 using Torritix.DordeTor.Client.DomainModel;
 using Torritix.DordeTor.Client.Logger;
 using Torritix.DordeTor.Client.MessageRouter.Handler;
@@ -53,6 +54,7 @@ namespace Torritix.DordeTor.Client.MessageRouter
         private readonly IServiceProvider _provider;
         private readonly List<IInternalEventListener> _listeners = new();
         private readonly ConcurrentDictionary<EClientSource, string> _sessions = new();
+        private static readonly BaseModel ClientClosed = new();
         private readonly BlockingCollection<BaseModel> _externalMessages = new();
         private Dictionary<string, IBaseHandler> _handlers;
         private int _pending;
@@ -125,11 +127,24 @@ namespace Torritix.DordeTor.Client.MessageRouter
             }
         }
 
+        /// <summary>Queues the end of the SRE's connection behind its messages: then a running flow ends.</summary>
+        public void ProcessExternalClientClosed()
+        {
+            Interlocked.Increment(ref _pending);
+            _externalMessages.Add(ClientClosed);
+        }
+
         private void DispatchExternalMessages()
         {
             while (true)
             {
                 BaseModel message = _externalMessages.Take();
+                if (ReferenceEquals(message, ClientClosed))
+                {
+                    (_provider.GetRequiredService<IFlowManager>() as FlowManager)?.OnClientDisconnected();
+                    Interlocked.Decrement(ref _pending);
+                    continue;
+                }
                 string name = message.MessageHeader?.MessageID + message.MessageHeader?.Command + "Handler";
                 IBaseHandler handler = FindHandler(name);
                 try

@@ -8,7 +8,6 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using Microsoft.Extensions.DependencyInjection;
-using Torritix.DordeTor.Client.Diagnostics;
 using Torritix.DordeTor.Client.DomainModel;
 using Torritix.DordeTor.Client.Logger;
 using Torritix.DordeTor.Client.MessageRouter;
@@ -116,7 +115,7 @@ namespace Torritix.DordeTor.Client.WebSocketServer
                     _client = null;
                 }
                 logger.Info("SRE disconnected");
-                (provider.GetRequiredService<IFlowManager>() as FlowManager)?.OnClientDisconnected();
+                (provider.GetRequiredService<IMessageRouterManager>() as MessageRouterManager)?.ProcessExternalClientClosed();
             }
         }
 
