@@ -21,13 +21,13 @@ internal sealed class PluginHarness : IDisposable
 {
     private readonly List<MessageResponse> _messages = new();
     private readonly string _transcript = Path.GetTempFileName();
+    private readonly string _scenario = Path.GetTempFileName();
 
     public PluginHarness(object scenario = null, Action<HostSettings> configure = null)
     {
         ResetContainer();
-        string scenarioPath = Path.GetTempFileName();
-        File.WriteAllText(scenarioPath, JsonSerializer.Serialize(scenario ?? new { }));
-        Environment.SetEnvironmentVariable("SRE_SCENARIO", scenarioPath);
+        File.WriteAllText(_scenario, JsonSerializer.Serialize(scenario ?? new { }));
+        Environment.SetEnvironmentVariable("SRE_SCENARIO", _scenario);
         Environment.SetEnvironmentVariable("SRE_TRANSCRIPT", _transcript);
         var settings = new HostSettings();
         configure?.Invoke(settings);
@@ -110,6 +110,9 @@ internal sealed class PluginHarness : IDisposable
         WaitFor(() => Plugin.PluginState == EPluginExecutionState.None, 10);
         WaitFor(() => Process.GetProcessesByName("SRE").Length == 0, 10);
         ResetContainer();
+        File.Delete(_scenario);
+        File.Delete(_transcript);
+        Directory.Delete(ProgramDataDir, recursive: true);
     }
 
     /// <summary>The plug-in's container is static: each test builds its own, as a fresh agent process would.</summary>

@@ -12,7 +12,7 @@ public class PluginLifeTests
     [Fact]
     public void StartBuildsTheContainerAndListensThenStopClosesAndDeletesTheCertificate()
     {
-        var harness = new PluginHarness();
+        using var harness = new PluginHarness();
         IServiceProvider container = SoftwareDiagsDependencyResolver.InitializeDependencies;
         List<IBaseHandler> handlers = container.GetServices<IBaseHandler>().ToList();
         int port = container.GetRequiredService<IWebSocketServerManager>().WSSPort;
@@ -30,7 +30,8 @@ public class PluginLifeTests
         Assert.Equal(new Guid("F88D97AD-D8D2-4103-9688-3B857D027DB1"), info.PluginGuid);
         Assert.Equal("Started", info.PluginState);
 
-        harness.Dispose();
+        harness.Plugin.OnStopPlugin();
+        Assert.True(PluginHarness.WaitFor(() => harness.Plugin.PluginState == EPluginExecutionState.None, 10));
 
         Assert.Equal(EPluginExecutionState.None, harness.Plugin.PluginState);
         Assert.False(File.Exists(certificate));
