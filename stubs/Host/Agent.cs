@@ -110,13 +110,12 @@ namespace Torritix.DordeTor.Client.AgentContracts
         public Task<bool> ClearFeatureStateDataSetAsync() => Task.FromResult(true);
     }
 
-    /// <summary>Keeps and logs the notifications it is asked to show or delete.</summary>
+    /// <summary>Keeps the notifications it is asked to show, in order, and logs those it is asked to delete.</summary>
     public sealed class StandInNotificationManager : INotificationManager
     {
         private static readonly ILogger logger = LogManager.GetLogger(typeof(StandInNotificationManager));
 
         public List<(ENotificationName Name, string ExtendedProperties)> Shown { get; } = new();
-        public List<ENotificationName> Deleted { get; } = new();
 
         public Task ProcessNotificationAsync(ENotificationName notificationName, string extendedProperties)
         {
@@ -131,11 +130,6 @@ namespace Torritix.DordeTor.Client.AgentContracts
         public Task DeleteNotificationAsync(ENotificationName notificationName)
         {
             logger.Info($"Notification deleted: {notificationName}");
-            lock (Shown)
-            {
-                Deleted.Add(notificationName);
-                Shown.RemoveAll(notification => notification.Name == notificationName);
-            }
             return Task.CompletedTask;
         }
     }

@@ -21,10 +21,8 @@ namespace Torritix.Client.Framework.Common
     {
         public EventManagerArgs(object data)
         {
-            Data = data;
         }
 
-        public object Data { get; }
         public string EventName { get; set; }
         public string Tag { get; set; }
     }

@@ -37,7 +37,7 @@ namespace Torritix.DordeTor.Client.MessageRouter
 
     public sealed class MessageRouterManager : IMessageRouterManager
     {
-        public static readonly JsonSerializerOptions JsonOptions = new() { Converters = { new JsonStringEnumConverter() } };
+        private static readonly JsonSerializerOptions JsonOptions = new() { Converters = { new JsonStringEnumConverter() } };
 
         private static readonly ILogger logger = LogManager.GetLogger(typeof(MessageRouterManager));
 
