@@ -10,6 +10,7 @@ public class SecurityAndBoostTests
     [
         new { ID = "Registry", Description = "Toolbar entry", Path = "HKCU/Toolbar", Group = "BrowserHelper" },
         new { ID = "File", Description = "Toolbar binary", Path = "/opt/tb.bin", Group = "BrowserHelper" },
+        new { ID = "File", Description = "Toolbar updater", Path = "/opt/tb-update.bin", Group = "BrowserHelper" },
     ];
 
     private static Dictionary<string, object> SecurityScenario() => new()
@@ -31,7 +32,11 @@ public class SecurityAndBoostTests
             Reply("FixComplete", new
             {
                 JobId = "SEC-1", ElapsedTime = "8", SpywareDetected = 2, SpywareDeleted = 2,
-                FixPathJson = new[] { new { ID = "File", Description = "Toolbar binary", Path = "/opt/tb.bin", Group = "BrowserHelper", IsFix = true } },
+                FixPathJson = new[]
+                {
+                    new { ID = "File", Description = "Toolbar binary", Path = "/opt/tb.bin", Group = "BrowserHelper", IsFix = true },
+                    new { ID = "File", Description = "Toolbar updater", Path = "/opt/tb-update.bin", Group = "BrowserHelper", IsFix = true },
+                },
             }, Progress(2, 2)),
         },
     };
@@ -51,7 +56,7 @@ public class SecurityAndBoostTests
         Assert.Empty(harness.Agent.Settings.SafeListedAvGroups);
         Assert.Equal("true", harness.Agent.Settings.AppSettings["IsScanCompleted"]);
         JsonElement result = PluginHarness.ReadReport(Assert.Single(harness.Reports("Security"))).GetProperty("Result");
-        Assert.Equal(1, result.GetProperty("PotentialThreatsCount").GetInt32());
+        Assert.Equal(2, result.GetProperty("PotentialThreatsCount").GetInt32());
     }
 
     [Fact]
@@ -75,7 +80,7 @@ public class SecurityAndBoostTests
         AntiVirus record = Assert.Single(harness.Agent.CentralDataStore.AntiViruses.Records());
         Assert.Equal((2, 5000), (record.SpywareDeleted, record.FilesScanned));
         JsonElement result = PluginHarness.ReadReport(harness.Reports("Security").Order().Last()).GetProperty("Result");
-        Assert.Equal(1, result.GetProperty("ActualThreatCount").GetInt32());
+        Assert.Equal(2, result.GetProperty("ActualThreatCount").GetInt32());
     }
 
     [Fact]

@@ -1,5 +1,6 @@
 // Stand-in for the DordeTor Client host agent's central data store: scan records and their details in
 // memory under ids 1, 2, ...; settings, preferences and the machine's details from the host settings file.
+using System.Reflection;
 using Torritix.Client.Framework;
 using Torritix.DordeTor.Client.DomainModel;
 using Torritix.DordeTor.Client.Logger;
@@ -135,13 +136,14 @@ namespace Torritix.DordeTor.Client.AgentContracts
     public sealed class RecordTable<TRecord, TDetail> where TRecord : ScanRecord
     {
         private readonly SortedDictionary<long, (TRecord Record, List<TDetail> Details)> _rows = new();
+        private static readonly PropertyInfo[] KeyFields = new[] { "ID", "Path" }.Select(name => typeof(TDetail).GetProperty(name)).Where(key => key != null).ToArray();
 
         public List<TRecord> Records() => _rows.Values.Select(row => row.Record).ToList();
         public TRecord Record(long id) => _rows.TryGetValue(id, out var row) ? row.Record : null;
         public List<TDetail> Details(long id) => _rows.TryGetValue(id, out var row) ? row.Details : null;
         public void Put(TRecord record, List<TDetail> details) => _rows[record.Id] = (record, details);
 
-        /// <summary>Writes the fields that the update fills (those not left at their default) into the record and into its details of the same ID.</summary>
+        /// <summary>Writes the fields that the update fills (those not left at their default) into the record and into its details of the same ID (and Path, where the detail has one).</summary>
         public void Update(TRecord record, List<TDetail> details)
         {
             (TRecord stored, List<TDetail> storedDetails) = _rows[record.Id];
@@ -149,8 +151,7 @@ namespace Torritix.DordeTor.Client.AgentContracts
             storedDetails ??= new List<TDetail>();
             foreach (TDetail detail in details ?? new List<TDetail>())
             {
-                object id = typeof(TDetail).GetProperty("ID")?.GetValue(detail);
-                TDetail match = storedDetails.FirstOrDefault(item => Equals(typeof(TDetail).GetProperty("ID")?.GetValue(item), id));
+                TDetail match = storedDetails.FirstOrDefault(item => KeyFields.All(key => Equals(key.GetValue(item), key.GetValue(detail))));
                 if (match == null)
                 {
                     storedDetails.Add(detail);
