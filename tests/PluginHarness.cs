@@ -116,7 +116,7 @@ internal sealed class PluginHarness : IDisposable
     }
 
     /// <summary>The plug-in's container is static: each test builds its own, as a fresh agent process would.</summary>
-    private static void ResetContainer()
+    internal static void ResetContainer()
     {
         Type resolver = typeof(SoftwareDiagsDependencyResolver);
         resolver.GetField("serviceProvider", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);

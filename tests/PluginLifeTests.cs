@@ -37,4 +37,16 @@ public class PluginLifeTests
         Assert.False(File.Exists(certificate));
         Assert.Throws<SocketException>(() => new TcpClient().Connect("127.0.0.1", port));
     }
+
+    [Fact]
+    public void AContainerBuiltAgainAfterTheDataStoreWasMissingRegistersEachHandlerOnce()
+    {
+        using var harness = new PluginHarness();
+        PluginHarness.ResetContainer();
+        SoftwareDiagsDependencyResolver.PluginAgent = null;
+
+        Assert.Null(SoftwareDiagsDependencyResolver.InitializeDependencies);
+        SoftwareDiagsDependencyResolver.PluginAgent = harness.Agent;
+        Assert.Equal(91, SoftwareDiagsDependencyResolver.InitializeDependencies.GetServices<IBaseHandler>().Count());
+    }
 }

@@ -245,6 +245,7 @@ namespace Torritix.DordeTor.Client.Plugin.SoftwareRemediation
                     if (centralDataStore == null)
                     {
                         logger.Error("Central Data Store plugin could not be loaded.");
+                        ServiceRegistryCollections.Clear();
                         return null;
                     }
 
