@@ -56,6 +56,7 @@ public class CancelTerminateAndRemediationTests
         using var harness = new PluginHarness(ScanAndFix("CleanFiles", [Item("TempFiles", 30, 120), Item("RecycleBin", 12, 80)], [Item("TempFiles", 25, 100), Item("RecycleBin", 12, 80)]),
             settings => settings.DisabledFeatures.AddRange([EFeatureName.SoftwareScanCleanFiles, EFeatureName.SoftwareRemediationOnCleanFiles, EFeatureName.CleanFiles]));
 
+        Assert.Null(harness.Plugin.RunSoftwareOptimizationScanAsync((EApiMessageId)99).Result);
         SreResponseData result = harness.Plugin.RunSoftwareOptimizationScanAsync(EApiMessageId.ManualCleanFilesScan).Result;
 
         Assert.Equal(["CleanFiles/Scan", "CleanFiles/Fix"], harness.SentCommands);

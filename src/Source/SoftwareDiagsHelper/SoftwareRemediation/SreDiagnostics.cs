@@ -713,8 +713,9 @@ namespace Torritix.DordeTor.Client.Plugin.SoftwareRemediation
             {
                 logger.Info($"scan process started by remediation for the message id: {scanName}");
 
-                // Resetting the sreResponseData before a new scan request
+                // Resetting the sreResponseData and a completion signal no scan waited for before a new scan request
                 sreResponseData = null;
+                waitForScanComplete.Reset();
 
                 ProgressEvent -= SreScan_ProgressEvent;
                 ProgressEvent += SreScan_ProgressEvent;
@@ -726,7 +727,7 @@ namespace Torritix.DordeTor.Client.Plugin.SoftwareRemediation
                     OperationType = EOperationType.SoftwareDiags,
                     IsServiceBusy = true,
                     IsUIBusy = false
-                }).GetAwaiter();
+                }).GetAwaiter().GetResult();
 
                 SoftwareDiagsHelper.MessageTracker.Register(EMessageTrackerkey.RemediationScan, SreScanTimeoutResponse, 900);
 
