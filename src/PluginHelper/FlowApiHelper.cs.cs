@@ -100,7 +100,7 @@ namespace Torritix.DordeTor.Client.Plugin.SoftwareRemediation.PluginHelper
             BaseModel commandToSre = _requestResponseHelper.ConstructNewExternalCommand(messageRouterManager, _softwareDiagsHelper.GetMessageIdBasedOnFlowType(message.MessageId), message.Command);
             _softwareDiagsHelper.AddLoggedonUserInfoInRequest(commandToSre);
 
-            if (message.Command == ESoftwareDiagsCommand.Fix.ToString())
+            if (string.Equals(message.Command, ESoftwareDiagsCommand.Fix.ToString(), StringComparison.OrdinalIgnoreCase))
             {
                 commandToSre.MessageHeader.Message.Add(ESreResponseKeys.LastScanID.ToString(), _softwareDiagsHelper.CurrentJobID);
             }

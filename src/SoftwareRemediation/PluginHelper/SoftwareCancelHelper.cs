@@ -76,11 +76,11 @@ namespace Torritix.DordeTor.Client.Plugin.SoftwareRemediation.PluginHelper
 
             if (_requestResponseHelper.RecordId > 0)
             {
-                _softwareDiagsHelper.CentralDataStore.SaveAntiVirusFixResultAsync(antiVirus, new List<AntiVirusDetails>()).ConfigureAwait(false).GetAwaiter();
+                _softwareDiagsHelper.CentralDataStore.SaveAntiVirusFixResultAsync(antiVirus, new List<AntiVirusDetails>()).ConfigureAwait(false).GetAwaiter().GetResult();
             }
             else
             {
-                _softwareDiagsHelper.CentralDataStore.SaveAntiVirusScanResultAsync(antiVirus, new List<AntiVirusDetails>()).ConfigureAwait(false).GetAwaiter();
+                _softwareDiagsHelper.CentralDataStore.SaveAntiVirusScanResultAsync(antiVirus, new List<AntiVirusDetails>()).ConfigureAwait(false).GetAwaiter().GetResult();
             }
 
         }
@@ -105,11 +105,11 @@ namespace Torritix.DordeTor.Client.Plugin.SoftwareRemediation.PluginHelper
 
             if (_requestResponseHelper.RecordId > 0)
             {
-                _softwareDiagsHelper.CentralDataStore.SaveTunePerformanceFixResultAsync(tunePerformance, new List<TunePerformanceDetails>()).ConfigureAwait(false).GetAwaiter();
+                _softwareDiagsHelper.CentralDataStore.SaveTunePerformanceFixResultAsync(tunePerformance, new List<TunePerformanceDetails>()).ConfigureAwait(false).GetAwaiter().GetResult();
             }
             else
             {
-                _softwareDiagsHelper.CentralDataStore.SaveTunePerformanceScanResultAsync(tunePerformance, new List<TunePerformanceDetails>()).ConfigureAwait(false).GetAwaiter();
+                _softwareDiagsHelper.CentralDataStore.SaveTunePerformanceScanResultAsync(tunePerformance, new List<TunePerformanceDetails>()).ConfigureAwait(false).GetAwaiter().GetResult();
             }
         }
 
@@ -133,11 +133,11 @@ namespace Torritix.DordeTor.Client.Plugin.SoftwareRemediation.PluginHelper
 
             if (_requestResponseHelper.RecordId > 0)
             {
-                _softwareDiagsHelper.CentralDataStore.SaveOptimizeNetworkFixResultAsync(optimizeNetwork, new List<OptimizeNetworkDetails>()).ConfigureAwait(false).GetAwaiter();
+                _softwareDiagsHelper.CentralDataStore.SaveOptimizeNetworkFixResultAsync(optimizeNetwork, new List<OptimizeNetworkDetails>()).ConfigureAwait(false).GetAwaiter().GetResult();
             }
             else
             {
-                _softwareDiagsHelper.CentralDataStore.SaveOptimizeNetworkScanResultAsync(optimizeNetwork, new List<OptimizeNetworkDetails>()).ConfigureAwait(false).GetAwaiter();
+                _softwareDiagsHelper.CentralDataStore.SaveOptimizeNetworkScanResultAsync(optimizeNetwork, new List<OptimizeNetworkDetails>()).ConfigureAwait(false).GetAwaiter().GetResult();
             }
         }
 
@@ -161,11 +161,11 @@ namespace Torritix.DordeTor.Client.Plugin.SoftwareRemediation.PluginHelper
 
             if (_requestResponseHelper.RecordId > 0)
             {
-                _softwareDiagsHelper.CentralDataStore.SaveCleanFilesFixResultAsync(cleanFile, new List<CleanFileDetails>()).ConfigureAwait(false).GetAwaiter();
+                _softwareDiagsHelper.CentralDataStore.SaveCleanFilesFixResultAsync(cleanFile, new List<CleanFileDetails>()).ConfigureAwait(false).GetAwaiter().GetResult();
             }
             else
             {
-                _softwareDiagsHelper.CentralDataStore.SaveCleanFilesScanResultAsync(cleanFile, new List<CleanFileDetails>()).ConfigureAwait(false).GetAwaiter();
+                _softwareDiagsHelper.CentralDataStore.SaveCleanFilesScanResultAsync(cleanFile, new List<CleanFileDetails>()).ConfigureAwait(false).GetAwaiter().GetResult();
             }
         }
     }

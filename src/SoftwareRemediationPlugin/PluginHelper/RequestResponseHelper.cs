@@ -288,10 +288,13 @@ namespace Torritix.DordeTor.Client.Plugin.SoftwareRemediation.PluginHelper
                 arguments.SreResponseData.MaxValue = 100;
                 arguments.SreResponseData.CurrValue = 100;
             }
+            else
+            {
+                arguments.SreResponseData.MaxValue = DictionaryUtility.GetDictionaryKeyIntegerValue(message.MessageHeader.Progress, ESreResponseKeys.MaxProgressValue.ToString());
+                arguments.SreResponseData.CurrValue = DictionaryUtility.GetDictionaryKeyIntegerValue(message.MessageHeader.Progress, ESreResponseKeys.CurrentProgressValue.ToString());
+            }
 
             arguments.SreResponseData.Command = _softwareDiagsHelper.GetDIYCommandBasedOnMessageInfo(message);
-            arguments.SreResponseData.MaxValue = DictionaryUtility.GetDictionaryKeyIntegerValue(message.MessageHeader.Progress, ESreResponseKeys.MaxProgressValue.ToString());
-            arguments.SreResponseData.CurrValue = DictionaryUtility.GetDictionaryKeyIntegerValue(message.MessageHeader.Progress, ESreResponseKeys.CurrentProgressValue.ToString());
 
             return new MessageResponse()
             {

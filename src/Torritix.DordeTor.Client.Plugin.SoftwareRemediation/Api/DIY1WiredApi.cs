@@ -13,7 +13,7 @@ namespace Torritix.DordeTor.Client.Plugin.SoftwareRemediation.Api
     internal class DIY1WiredApi: BaseHandler
     {
 
-        private static readonly ILogger logger = LogManager.GetLogger(typeof(DIY1WirelessApi));
+        private static readonly ILogger logger = LogManager.GetLogger(typeof(DIY1WiredApi));
         private readonly IFlowManager _flowManager;
 
         public DIY1WiredApi(IFlowManager flowManager, IMessageRouterManager messageRouterManager) : base(messageRouterManager)

@@ -12,7 +12,7 @@ namespace Torritix.DordeTor.Client.Plugin.SoftwareRemediation.Api
     [SupportedOSPlatform("windows")]
     class DIY20RecheckApi : BaseHandler
     {
-        private static readonly ILogger logger = LogManager.GetLogger(typeof(DIY20Api));
+        private static readonly ILogger logger = LogManager.GetLogger(typeof(DIY20RecheckApi));
 
         private readonly IFlowManager _flowManager;
         public DIY20RecheckApi(IFlowManager flowManager, IMessageRouterManager messageRouterManager) : base(messageRouterManager)

@@ -27,14 +27,14 @@ namespace Torritix.DordeTor.Client.Plugin.SoftwareRemediation.PluginHelper
             try
             {
                 userList = GetAllLocalUsers();
-                if (!string.IsNullOrEmpty(currentUser) && !userList.Exists(x => x == currentUser))
-                {
-                    userList.Add(currentUser);
-                }
             }
             catch(Exception ex)
             {
                 logger.Error($"An error occurred while fetching all the local and current logged on user. Error: {ex.Message}");
+            }
+            if (!string.IsNullOrEmpty(currentUser) && !userList.Exists(x => x == currentUser))
+            {
+                userList.Add(currentUser);
             }
             return userList;
         }
@@ -50,8 +50,9 @@ namespace Torritix.DordeTor.Client.Plugin.SoftwareRemediation.PluginHelper
             try
             {
                 var query = new ObjectQuery("SELECT UserName FROM Win32_ComputerSystem");
-                var searcher = new ManagementObjectSearcher(query);
-                currentUser = (string)searcher.Get().Cast<ManagementBaseObject>().First()["UserName"];
+                using var searcher = new ManagementObjectSearcher(query);
+                using var results = searcher.Get();
+                currentUser = (string)results.Cast<ManagementBaseObject>().First()["UserName"];
             }
             catch (Exception ex)
             {
@@ -70,8 +71,9 @@ namespace Torritix.DordeTor.Client.Plugin.SoftwareRemediation.PluginHelper
             ManagementScope scope = new ManagementScope(@"\\.\root\CIMV2", null);
             scope.Connect();
             ObjectQuery query = new ObjectQuery("SELECT * FROM Win32_UserAccount WHERE LocalAccount=True");
-            var searcher = new ManagementObjectSearcher(scope, query);
-            var collection = searcher.Get().Cast<ManagementObject>().Where(item => string.IsNullOrEmpty(item["Description"].ToString()));
+            using var searcher = new ManagementObjectSearcher(scope, query);
+            using var results = searcher.Get();
+            var collection = results.Cast<ManagementObject>().Where(item => string.IsNullOrEmpty(item["Description"]?.ToString()));
             if (collection != null)
             {
                 collection.ToList().ForEach(user =>

@@ -19,7 +19,7 @@ namespace Torritix.DordeTor.Client.Plugin.SoftwareRemediation.Api
     internal class DIY15Api : BaseHandler
     {
         private readonly IFlowManager _flowManager;
-        private static readonly ILogger logger = LogManager.GetLogger(typeof(DIY1Api));
+        private static readonly ILogger logger = LogManager.GetLogger(typeof(DIY15Api));
 
         /// <summary>
         /// Constructor of DIY15Api class

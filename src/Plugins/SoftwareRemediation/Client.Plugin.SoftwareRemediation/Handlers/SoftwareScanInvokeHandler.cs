@@ -521,7 +521,7 @@ namespace Torritix.DordeTor.Client.Plugin.SoftwareRemediation.Handlers
                     if (scanStatus == EScanFinalResult.Error)
                     {
                         // No report is generated in this scenario; the current app state is removed from the data store.
-                        _softwareDiagsHelper.CentralDataStore.RemoveCurrentAppStateAsync(EOperationType.DIYScan, _softwareDiagsHelper.SoftwareScanRequest.RequestDetails.ScanSource).GetAwaiter();
+                        _softwareDiagsHelper.CentralDataStore.RemoveCurrentAppStateAsync(EOperationType.DIYScan, _softwareDiagsHelper.SoftwareScanRequest.RequestDetails.ScanSource).GetAwaiter().GetResult();
                     }
                     else
                     {
