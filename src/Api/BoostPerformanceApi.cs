@@ -71,7 +71,7 @@ namespace Torritix.DordeTor.Client.Plugin.SoftwareRemediation.Api
         }
 
         private void AddFlowStep(List<IFlowStep> flowStepsList, ISoftwareDiagsHelper softwareDiagsHelper,
-            EFeatureName featureName, ESreFlowSteps flowStepName, string messageID, string command, int delay)
+            EFeatureName featureName, ESreFlowSteps flowStepName, string messageID, string command, int timeOutInSeconds)
         {
             if (softwareDiagsHelper == null)
             {
@@ -109,7 +109,7 @@ namespace Torritix.DordeTor.Client.Plugin.SoftwareRemediation.Api
                 {
                     MessageId = messageID,
                     Command = command
-                }, delay));
+                }, timeOutInSeconds));
         }
     }
 }

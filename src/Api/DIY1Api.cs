@@ -26,14 +26,13 @@ namespace Torritix.DordeTor.Client.Plugin.SoftwareRemediation.Api
 
         public override void Invoke(BaseCommand message)
         {
-            List<IFlowStep> retreivingFlow = new()
+            List<IFlowStep> troubleshootFlow = new()
             {
                 new FlowStep(ESreFlowSteps.LaunchSREFlow.ToString(),new BaseCommand { MessageId = SoftwareDiagsCommandTable.DIY1LaunchSreFlowCommand.MessageID, Command = SoftwareDiagsCommandTable.DIY1LaunchSreFlowCommand.Command},300), // Launch SRE
                 new FlowStep(ESreFlowSteps.TroubleshootFlow.ToString(),new BaseCommand{MessageId = SoftwareDiagsCommandTable.DIY1TroubleshootFlowCommand.MessageID, Command = SoftwareDiagsCommandTable.DIY1TroubleshootFlowCommand.Command},300),// Troubleshoot Flow
             };
 
-            var retreivingFlowSteps = retreivingFlow;
-            _flowManager.Start(retreivingFlowSteps, MessageRouter, false);
+            _flowManager.Start(troubleshootFlow, MessageRouter, false);
             logger.Info("Execution process initiated for the message id: " + message.MessageId + " and command: " + message.Command);
         }
     }

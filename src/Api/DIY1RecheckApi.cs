@@ -28,8 +28,7 @@ namespace Torritix.DordeTor.Client.Plugin.SoftwareRemediation.Api
                 new FlowStep(ESreFlowSteps.RecheckFlow.ToString(),new BaseCommand { MessageId = SoftwareDiagsCommandTable.DIY1RecheckCommand.MessageID, Command = SoftwareDiagsCommandTable.DIY1RecheckCommand.Command },300),// Recheck Flow
             };
 
-            var recheckFlowSteps = recheckFlow;
-            _flowManager.Start(recheckFlowSteps, MessageRouter, false);
+            _flowManager.Start(recheckFlow, MessageRouter, false);
         }
     }
 }

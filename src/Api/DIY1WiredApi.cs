@@ -28,8 +28,7 @@ namespace Torritix.DordeTor.Client.Plugin.SoftwareRemediation.Api
                 new FlowStep(ESreFlowSteps.TroubleshootFlow.ToString(),new BaseCommand { MessageId = SoftwareDiagsCommandTable.DIY1TroubleshootWiredFlowCommand.MessageID, Command = SoftwareDiagsCommandTable.DIY1TroubleshootWiredFlowCommand.Command},300), // Troubleshoot Wired
             };
 
-            var retreivingFlowSteps = wiredFlow;
-            _flowManager.Start(retreivingFlowSteps, MessageRouter, false);
+            _flowManager.Start(wiredFlow, MessageRouter, false);
             logger.Info("Execution process initiated for the message id: " + message.MessageId + " and command: " + message.Command);
         }
     }

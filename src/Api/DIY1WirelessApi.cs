@@ -27,8 +27,7 @@ namespace Torritix.DordeTor.Client.Plugin.SoftwareRemediation.Api
                 new FlowStep(ESreFlowSteps.TroubleshootFlow.ToString(),new BaseCommand { MessageId = SoftwareDiagsCommandTable.DIY1TroubleshootWirelessFlowCommand.MessageID, Command = SoftwareDiagsCommandTable.DIY1TroubleshootWirelessFlowCommand.Command},300), // Troubleshoot Wireless
             };
 
-            var retreivingFlowSteps = wirelessFlow;
-            _flowManager.Start(retreivingFlowSteps, MessageRouter, false);
+            _flowManager.Start(wirelessFlow, MessageRouter, false);
             logger.Info("Execution process initiated for the message id: " + message.MessageId + " and command: " + message.Command);
         }
     }

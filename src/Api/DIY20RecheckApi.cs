@@ -29,8 +29,7 @@ namespace Torritix.DordeTor.Client.Plugin.SoftwareRemediation.Api
 
             };
 
-            var diy20FlowSteps = diy20Flow;
-            _flowManager.Start(diy20FlowSteps, MessageRouter, false);
+            _flowManager.Start(diy20Flow, MessageRouter, false);
             logger.Info("Execution process initiated for the message id: " + message.MessageId + " and command: " + message.Command);
         }
     }

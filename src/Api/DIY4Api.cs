@@ -12,7 +12,7 @@ namespace Torritix.DordeTor.Client.Plugin.SoftwareRemediation.Api
     [SupportedOSPlatform("windows")]
     internal class DIY4Api: BaseHandler
     {
-        private static readonly ILogger logger = LogManager.GetLogger(typeof(CleanFilesApi));
+        private static readonly ILogger logger = LogManager.GetLogger(typeof(DIY4Api));
         private readonly IFlowManager _flowManager;
         public DIY4Api(IFlowManager flowManager, IMessageRouterManager messageRouterManager): base(messageRouterManager)
         {
@@ -27,8 +27,7 @@ namespace Torritix.DordeTor.Client.Plugin.SoftwareRemediation.Api
                 new FlowStep(ESreFlowSteps.ScanFlow.ToString(),new BaseCommand{MessageId = SoftwareDiagsCommandTable.DIY4TroubleshootFlowCommand.MessageID,Command = SoftwareDiagsCommandTable.DIY4TroubleshootFlowCommand.Command},300),// DIY4 Troubleshoot Flow
             };
 
-            var runbookFlowSteps = troubleshootFlow;
-            _flowManager.Start(runbookFlowSteps, MessageRouter, false);
+            _flowManager.Start(troubleshootFlow, MessageRouter, false);
             logger.Info("Execution process initiated for the message id: " + message.MessageId + " and command: " + message.Command);
         }
     }

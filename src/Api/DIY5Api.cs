@@ -12,7 +12,7 @@ namespace Torritix.DordeTor.Client.Plugin.SoftwareRemediation.Api
     [SupportedOSPlatform("windows")]
     internal class DIY5Api: BaseHandler
     {
-        private static readonly ILogger logger = LogManager.GetLogger(typeof(CleanFilesApi));
+        private static readonly ILogger logger = LogManager.GetLogger(typeof(DIY5Api));
         private readonly IFlowManager _flowManager;
 
         public DIY5Api(IFlowManager flowManager, IMessageRouterManager messageRouterManager) : base(messageRouterManager)
@@ -28,8 +28,7 @@ namespace Torritix.DordeTor.Client.Plugin.SoftwareRemediation.Api
                 new FlowStep(ESreFlowSteps.ScanFlow.ToString(),new BaseCommand{MessageId = SoftwareDiagsCommandTable.DIY5TroubleshootWirelessFlowCommand.MessageID,Command = SoftwareDiagsCommandTable.DIY5TroubleshootWirelessFlowCommand.Command},300),// DIY5 troubleshoot Flow
             };
 
-            var runbookFlowSteps = troubleshootFlow;
-            _flowManager.Start(runbookFlowSteps, MessageRouter, false);
+            _flowManager.Start(troubleshootFlow, MessageRouter, false);
             logger.Info("Execution process initiated for the message id: " + message.MessageId + " and command: " + message.Command);
         }
     }
