@@ -18,7 +18,7 @@ namespace Torritix.DordeTor.Client.Plugin.SoftwareRemediation.PluginHelper
         public long RecordId { get; set; }
 
         private readonly ISoftwareDiagsHelper _softwareDiagsHelper;
-        private readonly ILogger logger = LogManager.GetLogger(typeof(SoftwareDiagsHelper));
+        private readonly ILogger logger = LogManager.GetLogger(typeof(RequestResponseHelper));
         public AutoResetEvent CancelScanEvent { get; }
         public BaseModel SecurityScanCompleteMessage { get; set; }
 
@@ -103,7 +103,7 @@ namespace Torritix.DordeTor.Client.Plugin.SoftwareRemediation.PluginHelper
 
         public MessageResponse ConstructErrorResponseMessage(string command, MessageInfo errorInfo, EScanSource scanSource = EScanSource.None, string requestId = "")
         {
-            string command_ = (command == ESoftwareDiagsCommand.Fix.ToString()
+            string uiCommand = (command == ESoftwareDiagsCommand.Fix.ToString()
                     || command == ESoftwareDiagsCommand.FixComplete.ToString()
                     || command == ESoftwareDiagsCommand.FixStatus.ToString()) ?
                      ESoftwareDiagsCommand.FixUIStatus.ToString()
@@ -113,7 +113,7 @@ namespace Torritix.DordeTor.Client.Plugin.SoftwareRemediation.PluginHelper
                 ResponseData = new SreResponseData()
                 {
                     ScanName = _softwareDiagsHelper.SoftwareScanRequest.ScanID,
-                    Command = command_,
+                    Command = uiCommand,
                     MaxValue = 100,
                     CurrValue = 100
                 },
@@ -134,9 +134,9 @@ namespace Torritix.DordeTor.Client.Plugin.SoftwareRemediation.PluginHelper
 
         public MessageResponse ConstructProgressMessage(BaseModel request)
         {
-            string temp = DictionaryUtility.GetDictionaryKeyValue(request.MessageHeader.Message, ESreResponseKeys.CurrentTask.ToString());
+            string currentTask = DictionaryUtility.GetDictionaryKeyValue(request.MessageHeader.Message, ESreResponseKeys.CurrentTask.ToString());
 
-            _softwareDiagsHelper.CurrentTask = !string.IsNullOrEmpty(temp) ? temp : _softwareDiagsHelper.CurrentTask;
+            _softwareDiagsHelper.CurrentTask = !string.IsNullOrEmpty(currentTask) ? currentTask : _softwareDiagsHelper.CurrentTask;
 
             SreArguments args = new()
             {
@@ -191,8 +191,8 @@ namespace Torritix.DordeTor.Client.Plugin.SoftwareRemediation.PluginHelper
 
         public MessageResponse ConstructCompleteMessage(BaseModel message)
         {
-            string temp = DictionaryUtility.GetDictionaryKeyValue(message.MessageHeader.Message, ESreResponseKeys.CurrentTask.ToString());
-            _softwareDiagsHelper.CurrentTask = !string.IsNullOrEmpty(temp) ? temp : _softwareDiagsHelper.CurrentTask;
+            string currentTask = DictionaryUtility.GetDictionaryKeyValue(message.MessageHeader.Message, ESreResponseKeys.CurrentTask.ToString());
+            _softwareDiagsHelper.CurrentTask = !string.IsNullOrEmpty(currentTask) ? currentTask : _softwareDiagsHelper.CurrentTask;
             _softwareDiagsHelper.ScanEndTime = DateTime.Now.ToUniversalTime().ToUnixTimeStamp();
 
             SreArguments arguments = new()
@@ -251,19 +251,19 @@ namespace Torritix.DordeTor.Client.Plugin.SoftwareRemediation.PluginHelper
         {
             string messageId = message.MessageHeader.MessageID;
             string state = _softwareDiagsHelper.GetDIYScanStatus(message).ToString();
-            string temp = DictionaryUtility.GetDictionaryKeyValue(message.MessageHeader.Message, ESreResponseKeys.HitCount.ToString());
+            string hitCount = DictionaryUtility.GetDictionaryKeyValue(message.MessageHeader.Message, ESreResponseKeys.HitCount.ToString());
 
-            string[] args = new string[3] { messageId, state, temp };
+            string[] args = new string[3] { messageId, state, hitCount };
 
             _softwareDiagsHelper.ScanEndTime = DateTime.Now.ToUniversalTime().ToUnixTimeStamp();
 
-            if ((this as IRequestResponseHelper).RecordId == 0)
+            if (RecordId == 0)
             {
-                (this as IRequestResponseHelper).RecordId = _softwareDiagsHelper.CentralDataStore.SaveDIYNetworkAnalysisAsync(args).ConfigureAwait(false).GetAwaiter().GetResult();
+                RecordId = _softwareDiagsHelper.CentralDataStore.SaveDIYNetworkAnalysisAsync(args).ConfigureAwait(false).GetAwaiter().GetResult();
             }
             else
             {
-                _softwareDiagsHelper.CentralDataStore.UpdateDIYNetworkAnalysisAsync((this as IRequestResponseHelper).RecordId, args).ConfigureAwait(false).GetAwaiter().GetResult();
+                _softwareDiagsHelper.CentralDataStore.UpdateDIYNetworkAnalysisAsync(RecordId, args).ConfigureAwait(false).GetAwaiter().GetResult();
             }
 
             SreArguments arguments = new()
@@ -325,10 +325,10 @@ namespace Torritix.DordeTor.Client.Plugin.SoftwareRemediation.PluginHelper
             };
 
             PopulateDIYScanSummary(message, arguments);
-            string tmpRebootRequired = DictionaryUtility.GetDictionaryKeyValue(message.MessageHeader.Message, ESreResponseKeys.RebootRequired.ToString());
-            arguments.SreResponseData.RebootRequired = !string.IsNullOrEmpty(tmpRebootRequired) && Convert.ToBoolean(tmpRebootRequired);
+            string rebootRequired = DictionaryUtility.GetDictionaryKeyValue(message.MessageHeader.Message, ESreResponseKeys.RebootRequired.ToString());
+            arguments.SreResponseData.RebootRequired = !string.IsNullOrEmpty(rebootRequired) && Convert.ToBoolean(rebootRequired);
             arguments.SreResponseData.IsRedirectRequired = true;
-            (this as IRequestResponseHelper).RecordId = 0;
+            RecordId = 0;
 
             return new MessageResponse()
             {
@@ -375,7 +375,7 @@ namespace Torritix.DordeTor.Client.Plugin.SoftwareRemediation.PluginHelper
                 if (IsReportGenerationRequired(areFixesAvailable, message))
                 {
                     logger.Info($"Proceeding to generate the software scan report for {messageId}...");
-                    SoftwareDiagsReportUtility.GenerateSoftwareScanReport(_softwareDiagsHelper, message, (this as IRequestResponseHelper).RecordId);
+                    SoftwareDiagsReportUtility.GenerateSoftwareScanReport(_softwareDiagsHelper, message, RecordId);
                 }
             }
             else
@@ -391,23 +391,23 @@ namespace Torritix.DordeTor.Client.Plugin.SoftwareRemediation.PluginHelper
             if (_softwareDiagsHelper.SoftwareScanRequest is not null && _softwareDiagsHelper.IsSystemContext())
             {
                 logger.Info($"Cancelling software schedule scan as new scan request received from {request.RequestDetails.ScanSource}");
-                (this as IRequestResponseHelper).SendTerminateOrCancelScanMessageToSre(messageRouterManager, ESoftwareDiagsMessageId.SoftwareScan, ESoftwareDiagsCommand.StopSRE);
+                SendTerminateOrCancelScanMessageToSre(messageRouterManager, ESoftwareDiagsMessageId.SoftwareScan, ESoftwareDiagsCommand.StopSRE);
             }
         }
 
         public void SendTerminateOrCancelScanMessageToSre(IMessageRouterManager messageRouterManager, ESoftwareDiagsMessageId messageId, ESoftwareDiagsCommand command)
         {
             logger.Info($"Sending {command} command to the SRE process..");
-            var message = (this as IRequestResponseHelper).ConstructNewExternalCommand(messageRouterManager, messageId.ToString(), command.ToString());
+            var message = ConstructNewExternalCommand(messageRouterManager, messageId.ToString(), command.ToString());
             message.MessageHeader.Message.Add(ESreResponseKeys.JobId.ToString(), _softwareDiagsHelper.CurrentJobID);
             messageRouterManager.SendMessageToExternalClient(message);
 
             if (command == ESoftwareDiagsCommand.StopSRE)
-                _ = (this as IRequestResponseHelper).CancelScanEvent.WaitOne();
+                _ = CancelScanEvent.WaitOne();
             else
             {
-                (this as IRequestResponseHelper).SetLatestAntivirusScanSessionExpired();
-                _ = (this as IRequestResponseHelper).CancelScanEvent.WaitOne(TimeSpan.FromSeconds(5));
+                SetLatestAntivirusScanSessionExpired();
+                _ = CancelScanEvent.WaitOne(TimeSpan.FromSeconds(5));
             }
             logger.Info($"{command} command successfully processed by the SRE");
         }
@@ -423,9 +423,9 @@ namespace Torritix.DordeTor.Client.Plugin.SoftwareRemediation.PluginHelper
                     logger.Info($"Trying to update session state of the latest antivirus scan record..");
                     antiVirus.IsSessionExpired = true;
                     centralDataStore.UpdateLatestAntivirusScanSessionStateAsync(antiVirus).ConfigureAwait(false).GetAwaiter().GetResult();
-                    if (DictionaryUtility.GetDictionaryKeyIntegerValue((this as IRequestResponseHelper).SecurityScanCompleteMessage?.MessageHeader.Message, ESreResponseKeys.InfectedHits.ToString()) > 0)
+                    if (DictionaryUtility.GetDictionaryKeyIntegerValue(SecurityScanCompleteMessage?.MessageHeader.Message, ESreResponseKeys.InfectedHits.ToString()) > 0)
                     {
-                        SoftwareDiagsReportUtility.GenerateSoftwareScanReport(_softwareDiagsHelper, (this as IRequestResponseHelper).SecurityScanCompleteMessage, (this as IRequestResponseHelper).RecordId);
+                        SoftwareDiagsReportUtility.GenerateSoftwareScanReport(_softwareDiagsHelper, SecurityScanCompleteMessage, RecordId);
                     }
                     logger.Info($"Updated session state of the latest antivirus scan record");
                 }
@@ -436,8 +436,8 @@ namespace Torritix.DordeTor.Client.Plugin.SoftwareRemediation.PluginHelper
             }
             finally
             {
-                (this as IRequestResponseHelper).RecordId = 0;
-                (this as IRequestResponseHelper).SecurityScanCompleteMessage = null;
+                RecordId = 0;
+                SecurityScanCompleteMessage = null;
             }
         }
 
@@ -466,7 +466,7 @@ namespace Torritix.DordeTor.Client.Plugin.SoftwareRemediation.PluginHelper
             {
                 if (message.MessageHeader.Command == ESoftwareDiagsCommand.FixComplete.ToString())
                 {
-                    cleanFile.Id = (this as IRequestResponseHelper).RecordId; //It will be the scanned record Id which is updated by AR
+                    cleanFile.Id = RecordId; //It will be the scanned record Id which is updated by AR
                     listCleanFileDetails.ForEach(item =>
                     {
                         cleanFile.RecoveredStorageInMB += item.Size;
@@ -485,7 +485,7 @@ namespace Torritix.DordeTor.Client.Plugin.SoftwareRemediation.PluginHelper
                 item.PotentialRecoveryInMB = item.Size;
                 item.AvailableCount = item.Count;
             });
-            (this as IRequestResponseHelper).RecordId = _softwareDiagsHelper.CentralDataStore.SaveCleanFilesScanResultAsync(cleanFile, listCleanFileDetails).ConfigureAwait(false).GetAwaiter().GetResult();
+            RecordId = _softwareDiagsHelper.CentralDataStore.SaveCleanFilesScanResultAsync(cleanFile, listCleanFileDetails).ConfigureAwait(false).GetAwaiter().GetResult();
             return fixAvailable;
         }
 
@@ -512,7 +512,7 @@ namespace Torritix.DordeTor.Client.Plugin.SoftwareRemediation.PluginHelper
             {
                 if (message.MessageHeader.Command == ESoftwareDiagsCommand.FixComplete.ToString())
                 {
-                    optimizeNetwork.Id = (this as IRequestResponseHelper).RecordId; //It will be the scanned record Id which is updated by AR
+                    optimizeNetwork.Id = RecordId; //It will be the scanned record Id which is updated by AR
                     networkFixDetails.ForEach(item =>
                     {
                         item.OptimizationsDone = item.Count;
@@ -528,7 +528,7 @@ namespace Torritix.DordeTor.Client.Plugin.SoftwareRemediation.PluginHelper
                 optimizeNetwork.OptimizationsAvailable += item.Count;
             });
 
-            (this as IRequestResponseHelper).RecordId = _softwareDiagsHelper.CentralDataStore.SaveOptimizeNetworkScanResultAsync(optimizeNetwork, networkFixDetails).ConfigureAwait(false).GetAwaiter().GetResult();
+            RecordId = _softwareDiagsHelper.CentralDataStore.SaveOptimizeNetworkScanResultAsync(optimizeNetwork, networkFixDetails).ConfigureAwait(false).GetAwaiter().GetResult();
             return fixAvailable;
         }
 
@@ -555,7 +555,7 @@ namespace Torritix.DordeTor.Client.Plugin.SoftwareRemediation.PluginHelper
             {
                 if (message.MessageHeader.Command == ESoftwareDiagsCommand.FixComplete.ToString())
                 {
-                    tunePerformance.Id = (this as IRequestResponseHelper).RecordId; //It will be the scanned record Id which is updated by AR
+                    tunePerformance.Id = RecordId; //It will be the scanned record Id which is updated by AR
                     beastModeFixDetails.ForEach(item =>
                     {
                         item.OptimizationsDone = item.Count;
@@ -570,13 +570,12 @@ namespace Torritix.DordeTor.Client.Plugin.SoftwareRemediation.PluginHelper
                 item.OptimizationsAvailable = item.Count;
                 tunePerformance.OptimizationsAvailable += item.Count;
             });
-            (this as IRequestResponseHelper).RecordId = _softwareDiagsHelper.CentralDataStore.SaveTunePerformanceScanResultAsync(tunePerformance, beastModeFixDetails).ConfigureAwait(false).GetAwaiter().GetResult();
+            RecordId = _softwareDiagsHelper.CentralDataStore.SaveTunePerformanceScanResultAsync(tunePerformance, beastModeFixDetails).ConfigureAwait(false).GetAwaiter().GetResult();
             return fixAvailable;
         }
 
         private bool SecurityScanSaveAndCheckForFixAvailability(BaseModel message)
         {
-            string temp = DictionaryUtility.GetDictionaryKeyValue(message.MessageHeader.Message, ESreResponseKeys.RebootRequired.ToString());
             var antiVirus = new AntiVirus
             {
                 FilesScanned = DictionaryUtility.GetDictionaryKeyLongValue(message.MessageHeader.Message, ESreResponseKeys.FilesScanned.ToString()),
@@ -588,7 +587,7 @@ namespace Torritix.DordeTor.Client.Plugin.SoftwareRemediation.PluginHelper
                 MarkedForDeletion = DictionaryUtility.GetDictionaryKeyLongValue(message.MessageHeader.Message, ESreResponseKeys.MarkedForDeletion.ToString()),
                 TotalUnknowns = DictionaryUtility.GetDictionaryKeyLongValue(message.MessageHeader.Message, ESreResponseKeys.TotalUnknowns.ToString()),
                 UploadedtoSGS = DictionaryUtility.GetDictionaryKeyLongValue(message.MessageHeader.Message, ESreResponseKeys.UploadedtoSGS.ToString()),
-                RebootRequired = temp.GetBoolValueFromString(),
+                RebootRequired = DictionaryUtility.GetDictionaryKeyValue(message.MessageHeader.Message, ESreResponseKeys.RebootRequired.ToString()).GetBoolValueFromString(),
                 ElapsedTime = DictionaryUtility.GetDictionaryKeyIntegerValue(message.MessageHeader.Message, ESreResponseKeys.ElapsedTime.ToString()),
                 CurrentJobId = DictionaryUtility.GetDictionaryKeyValue(message.MessageHeader.Message, ESreResponseKeys.JobId.ToString()),
                 ScanType = GetScanTypeStringContent(message.MessageHeader.Command),
@@ -608,13 +607,13 @@ namespace Torritix.DordeTor.Client.Plugin.SoftwareRemediation.PluginHelper
             {
                 if (message.MessageHeader.Command == ESoftwareDiagsCommand.FixComplete.ToString())
                 {
-                    antiVirus.Id = (this as IRequestResponseHelper).RecordId; //It will be the scanned record Id which is updated by AR
+                    antiVirus.Id = RecordId; //It will be the scanned record Id which is updated by AR
                     antiVirus.IsSessionExpired = antiVirus.SpywareDetected == antiVirus.SpywareDeleted;
                     _softwareDiagsHelper.CentralDataStore.SaveAntiVirusFixResultAsync(antiVirus, malwareFixDetails).ConfigureAwait(false).GetAwaiter().GetResult();
                     return fixAvailable;
                 }
             }
-            (this as IRequestResponseHelper).RecordId = _softwareDiagsHelper.CentralDataStore.SaveAntiVirusScanResultAsync(antiVirus, malwareFixDetails).ConfigureAwait(false).GetAwaiter().GetResult();
+            RecordId = _softwareDiagsHelper.CentralDataStore.SaveAntiVirusScanResultAsync(antiVirus, malwareFixDetails).ConfigureAwait(false).GetAwaiter().GetResult();
             return fixAvailable;
         }
 
@@ -646,7 +645,7 @@ namespace Torritix.DordeTor.Client.Plugin.SoftwareRemediation.PluginHelper
                 {
                     case ESoftwareDiagsMessageId.DIY13:
                         arguments.SreResponseData.Info = "DIY0013";
-                        var fixCleanFile = _softwareDiagsHelper.CentralDataStore.GetCleanFileFixDetailsAsync((this as IRequestResponseHelper).RecordId).ConfigureAwait(false).GetAwaiter().GetResult();
+                        var fixCleanFile = _softwareDiagsHelper.CentralDataStore.GetCleanFileFixDetailsAsync(RecordId).ConfigureAwait(false).GetAwaiter().GetResult();
                         if (fixCleanFile != null)
                         {
                             arguments.SreResponseData.DeletedFilesList = new List<DiyOptimization>();
@@ -664,11 +663,11 @@ namespace Torritix.DordeTor.Client.Plugin.SoftwareRemediation.PluginHelper
                         break;
                     case ESoftwareDiagsMessageId.DIY15:
                         arguments.SreResponseData.Info = "DIY0015";
-                        var fixtunePerformance = _softwareDiagsHelper.CentralDataStore.GetTunePerformanceFixDetailsAsync((this as IRequestResponseHelper).RecordId).ConfigureAwait(false).GetAwaiter().GetResult();
-                        if (fixtunePerformance != null)
+                        var fixTunePerformance = _softwareDiagsHelper.CentralDataStore.GetTunePerformanceFixDetailsAsync(RecordId).ConfigureAwait(false).GetAwaiter().GetResult();
+                        if (fixTunePerformance != null)
                         {
                             arguments.SreResponseData.OptimizationsDoneList = new List<DiyOptimization>();
-                            fixtunePerformance.ForEach(x =>
+                            fixTunePerformance.ForEach(x =>
                             {
                                 arguments.SreResponseData.OptimizationsAvailable += x.OptimizationsAvailable;
                                 arguments.SreResponseData.OptimizationsDone += x.OptimizationsDone;
