@@ -24,8 +24,8 @@ namespace Torritix.DordeTor.Client.Plugin.SoftwareRemediation.PluginHelper
         {
             try
             {
-                ICentralDataStore centalDataStore = softwareDiagsHelper.CentralDataStore;
-                InstallDetails installDetails = centalDataStore.GetInstallDetailsAsync().GetAsyncResult();
+                ICentralDataStore centralDataStore = softwareDiagsHelper.CentralDataStore;
+                InstallDetails installDetails = centralDataStore.GetInstallDetailsAsync().GetAsyncResult();
                 if (installDetails != null && !string.IsNullOrEmpty(installDetails.ProgramDataDir))
                 {
                     string reportPath = GetReportPath(message.MessageHeader.MessageID, installDetails);
@@ -43,31 +43,31 @@ namespace Torritix.DordeTor.Client.Plugin.SoftwareRemediation.PluginHelper
                             SessionID = softwareDiagsHelper.SoftwareScanRequest.TriggerSourceSessionId
                         };
 
-                        PrepareSoftwareScanMetaDataInfo(centalDataStore, softwareScan);
+                        PrepareSoftwareScanMetaDataInfo(centralDataStore, softwareScan);
 
                         switch (result)
                         {
                             case ESoftwareDiagsMessageId.Security:
                             case ESoftwareDiagsMessageId.DIY6:
-                                PrepareSecurityScanDeatils(centalDataStore, softwareScan, recordId);
+                                PrepareSecurityScanDetails(centralDataStore, softwareScan, recordId);
                                 break;
                             case ESoftwareDiagsMessageId.TunePerformance:
                             case ESoftwareDiagsMessageId.DIY15:
-                                PrepareTunePerformanceScanDeatils(centalDataStore, softwareScan, recordId);
+                                PrepareTunePerformanceScanDetails(centralDataStore, softwareScan, recordId);
                                 break;
                             case ESoftwareDiagsMessageId.CleanFiles:
                             case ESoftwareDiagsMessageId.DIY13:
-                                PrepareCleanFilesScanDetails(centalDataStore, softwareScan, recordId);
+                                PrepareCleanFilesScanDetails(centralDataStore, softwareScan, recordId);
                                 break;
                             case ESoftwareDiagsMessageId.OptimizeNetwork:
-                                PrepareOptimizeNetworkScanDeatils(centalDataStore, softwareScan, recordId);
+                                PrepareOptimizeNetworkScanDetails(centralDataStore, softwareScan, recordId);
                                 break;
                             case ESoftwareDiagsMessageId.DIY1:
                             case ESoftwareDiagsMessageId.DIY3:
                             case ESoftwareDiagsMessageId.DIY5:
                             case ESoftwareDiagsMessageId.DIY4:
                             case ESoftwareDiagsMessageId.DIY20:
-                                PrepareOptimizeNetworkDIYScanDeatils(softwareDiagsHelper, softwareScan, recordId);
+                                PrepareOptimizeNetworkDIYScanDetails(softwareDiagsHelper, softwareScan, recordId);
                                 break;
                         }
 
@@ -184,8 +184,8 @@ namespace Torritix.DordeTor.Client.Plugin.SoftwareRemediation.PluginHelper
             if (cleanFile != null)
             {
                 softwareScan.Mode = cleanFile.LaunchContext.Equals(ELaunchContext.Manual.ToString(), StringComparison.InvariantCultureIgnoreCase) ? "Manual" : "Automatic";
-                softwareScan.StartTime = Convert.ToString(cleanFile.StartTime.ConvertToSystemDateTimeFromUnixTimeStamp().ToString("yyyy/MM/dd HH:mm:ss zzz", System.Globalization.CultureInfo.InvariantCulture));
-                softwareScan.EndTime = Convert.ToString(cleanFile.EndTime.ConvertToSystemDateTimeFromUnixTimeStamp().ToString("yyyy/MM/dd HH:mm:ss zzz", System.Globalization.CultureInfo.InvariantCulture));
+                softwareScan.StartTime = cleanFile.StartTime.ConvertToSystemDateTimeFromUnixTimeStamp().ToString("yyyy/MM/dd HH:mm:ss zzz", System.Globalization.CultureInfo.InvariantCulture);
+                softwareScan.EndTime = cleanFile.EndTime.ConvertToSystemDateTimeFromUnixTimeStamp().ToString("yyyy/MM/dd HH:mm:ss zzz", System.Globalization.CultureInfo.InvariantCulture);
                 softwareScan.Result.Add(ESreResponseKeys.ScannedFiles.ToString(), cleanFile.ScannedFiles);
                 softwareScan.Result.Add(ESreResponseKeys.DeletedFiles.ToString(), cleanFile.DeletedFiles);
                 softwareScan.Result.Add(ESreResponseKeys.RecoveredStorageInMB.ToString(), cleanFile.RecoveredStorageInMB);
@@ -210,14 +210,14 @@ namespace Torritix.DordeTor.Client.Plugin.SoftwareRemediation.PluginHelper
         /// </summary>
         /// <param name="softwareScan"></param>
         /// <param name="recordId"></param>
-        private static void PrepareOptimizeNetworkScanDeatils(ICentralDataStore centralDataStore, SoftwareScan softwareScan, long recordId)
+        private static void PrepareOptimizeNetworkScanDetails(ICentralDataStore centralDataStore, SoftwareScan softwareScan, long recordId)
         {
             OptimizeNetwork optimizeNetwork = centralDataStore.GetOptimizeNetworkDetailsAsync(recordId).ConfigureAwait(false).GetAwaiter().GetResult();
             if (optimizeNetwork != null)
             {
                 softwareScan.Mode = optimizeNetwork.LaunchContext.Equals(ELaunchContext.Manual.ToString(), StringComparison.InvariantCultureIgnoreCase) ? "Manual" : "Automatic";
-                softwareScan.StartTime = Convert.ToString(optimizeNetwork.StartTime.ConvertToSystemDateTimeFromUnixTimeStamp().ToString("yyyy/MM/dd HH:mm:ss zzz", System.Globalization.CultureInfo.InvariantCulture));
-                softwareScan.EndTime = Convert.ToString(optimizeNetwork.EndTime.ConvertToSystemDateTimeFromUnixTimeStamp().ToString("yyyy/MM/dd HH:mm:ss zzz", System.Globalization.CultureInfo.InvariantCulture));
+                softwareScan.StartTime = optimizeNetwork.StartTime.ConvertToSystemDateTimeFromUnixTimeStamp().ToString("yyyy/MM/dd HH:mm:ss zzz", System.Globalization.CultureInfo.InvariantCulture);
+                softwareScan.EndTime = optimizeNetwork.EndTime.ConvertToSystemDateTimeFromUnixTimeStamp().ToString("yyyy/MM/dd HH:mm:ss zzz", System.Globalization.CultureInfo.InvariantCulture);
                 softwareScan.Result.Add(ESreResponseKeys.OptimizationsAvailable.ToString(), optimizeNetwork.OptimizationsAvailable);
                 softwareScan.Result.Add(ESreResponseKeys.OptimizationsDone.ToString(), optimizeNetwork.OptimizationsDone);
                 softwareScan.Result.Add(ESreResponseKeys.Status.ToString(), optimizeNetwork.Status);
@@ -238,14 +238,14 @@ namespace Torritix.DordeTor.Client.Plugin.SoftwareRemediation.PluginHelper
         /// </summary>
         /// <param name="softwareScan"></param>
         /// <param name="recordId"></param>
-        private static void PrepareTunePerformanceScanDeatils(ICentralDataStore centralDataStore, SoftwareScan softwareScan, long recordId)
+        private static void PrepareTunePerformanceScanDetails(ICentralDataStore centralDataStore, SoftwareScan softwareScan, long recordId)
         {
             TunePerformance tunePerformance = centralDataStore.GetTunePerformanceDetailsAsync(recordId).ConfigureAwait(false).GetAwaiter().GetResult();
             if (tunePerformance != null)
             {
                 softwareScan.Mode = tunePerformance.LaunchContext.Equals(ELaunchContext.Manual.ToString(), StringComparison.InvariantCultureIgnoreCase) ? "Manual" : "Automatic";
-                softwareScan.StartTime = Convert.ToString(tunePerformance.StartTime.ConvertToSystemDateTimeFromUnixTimeStamp().ToString("yyyy/MM/dd HH:mm:ss zzz", System.Globalization.CultureInfo.InvariantCulture));
-                softwareScan.EndTime = Convert.ToString(tunePerformance.EndTime.ConvertToSystemDateTimeFromUnixTimeStamp().ToString("yyyy/MM/dd HH:mm:ss zzz", System.Globalization.CultureInfo.InvariantCulture));
+                softwareScan.StartTime = tunePerformance.StartTime.ConvertToSystemDateTimeFromUnixTimeStamp().ToString("yyyy/MM/dd HH:mm:ss zzz", System.Globalization.CultureInfo.InvariantCulture);
+                softwareScan.EndTime = tunePerformance.EndTime.ConvertToSystemDateTimeFromUnixTimeStamp().ToString("yyyy/MM/dd HH:mm:ss zzz", System.Globalization.CultureInfo.InvariantCulture);
                 softwareScan.Result.Add(ESreResponseKeys.OptimizationsAvailable.ToString(), tunePerformance.OptimizationsAvailable);
                 softwareScan.Result.Add(ESreResponseKeys.OptimizationsDone.ToString(), tunePerformance.OptimizationsDone);
                 softwareScan.Result.Add(ESreResponseKeys.Status.ToString(), tunePerformance.Status);
@@ -266,15 +266,15 @@ namespace Torritix.DordeTor.Client.Plugin.SoftwareRemediation.PluginHelper
         /// </summary>
         /// <param name="softwareScan"></param>
         /// <param name="recordId"></param>
-        private static void PrepareSecurityScanDeatils(ICentralDataStore centralDataStore, SoftwareScan softwareScan, long recordId)
+        private static void PrepareSecurityScanDetails(ICentralDataStore centralDataStore, SoftwareScan softwareScan, long recordId)
         {
             int potentialThreatsCount = 0, actualThreatCount = 0;
             AntiVirus antiVirus = centralDataStore.GetAntiVirusDetailsAsync(recordId).ConfigureAwait(false).GetAwaiter().GetResult();
             if (antiVirus != null)
             {
                 softwareScan.Mode = antiVirus.LaunchContext.Equals(ELaunchContext.Manual.ToString(), StringComparison.InvariantCultureIgnoreCase) ? "Manual" : "Automatic";
-                softwareScan.StartTime = Convert.ToString(antiVirus.StartTime.ConvertToSystemDateTimeFromUnixTimeStamp().ToString("yyyy/MM/dd HH:mm:ss zzz", System.Globalization.CultureInfo.InvariantCulture));
-                softwareScan.EndTime = Convert.ToString(antiVirus.EndTime.ConvertToSystemDateTimeFromUnixTimeStamp().ToString("yyyy/MM/dd HH:mm:ss zzz", System.Globalization.CultureInfo.InvariantCulture));
+                softwareScan.StartTime = antiVirus.StartTime.ConvertToSystemDateTimeFromUnixTimeStamp().ToString("yyyy/MM/dd HH:mm:ss zzz", System.Globalization.CultureInfo.InvariantCulture);
+                softwareScan.EndTime = antiVirus.EndTime.ConvertToSystemDateTimeFromUnixTimeStamp().ToString("yyyy/MM/dd HH:mm:ss zzz", System.Globalization.CultureInfo.InvariantCulture);
                 softwareScan.Result.Add(ESreResponseKeys.FilesScanned.ToString(), antiVirus.FilesScanned);
                 softwareScan.Result.Add(ESreResponseKeys.VirusDetected.ToString(), antiVirus.VirusDetected);
                 softwareScan.Result.Add(ESreResponseKeys.VirusDeleted.ToString(), antiVirus.VirusDeleted);
@@ -308,18 +308,18 @@ namespace Torritix.DordeTor.Client.Plugin.SoftwareRemediation.PluginHelper
         /// Prepare optimize network DIY scan result details for report
         /// </summary>
         /// <param name="softwareScan"></param>
-        private static void PrepareOptimizeNetworkDIYScanDeatils(ISoftwareDiagsHelper softwareDiagsHelper, SoftwareScan softwareScan, long recordId)
+        private static void PrepareOptimizeNetworkDIYScanDetails(ISoftwareDiagsHelper softwareDiagsHelper, SoftwareScan softwareScan, long recordId)
         {
             DIYNetwork diyNetwork = softwareDiagsHelper.CentralDataStore.GetDIYNetworkScanResultAsync(recordId).ConfigureAwait(false).GetAwaiter().GetResult();
             if (diyNetwork != null)
             {
                 softwareScan.Mode = "Manual";
-                softwareScan.StartTime = Convert.ToString(softwareDiagsHelper.ScanStartTime.ConvertToSystemDateTimeFromUnixTimeStamp().ToString("yyyy/MM/dd HH:mm:ss zzz", System.Globalization.CultureInfo.InvariantCulture));
-                softwareScan.EndTime = Convert.ToString(softwareDiagsHelper.ScanEndTime.ConvertToSystemDateTimeFromUnixTimeStamp().ToString("yyyy/MM/dd HH:mm:ss zzz", System.Globalization.CultureInfo.InvariantCulture));
+                softwareScan.StartTime = softwareDiagsHelper.ScanStartTime.ConvertToSystemDateTimeFromUnixTimeStamp().ToString("yyyy/MM/dd HH:mm:ss zzz", System.Globalization.CultureInfo.InvariantCulture);
+                softwareScan.EndTime = softwareDiagsHelper.ScanEndTime.ConvertToSystemDateTimeFromUnixTimeStamp().ToString("yyyy/MM/dd HH:mm:ss zzz", System.Globalization.CultureInfo.InvariantCulture);
                 softwareScan.Result.Add(ESreResponseKeys.Status.ToString(), diyNetwork.Status);
 
-                var akams = diyNetwork.Info?.Split(',').ToList();
-                akams?.ForEach(item => softwareScan.Details.Add(new DIYNetworkDetails()
+                var diyInfoCodes = diyNetwork.Info?.Split(',').ToList();
+                diyInfoCodes?.ForEach(item => softwareScan.Details.Add(new DIYNetworkDetails()
                 {
                     ID = item,
                     Description = softwareDiagsHelper.GetDIYCommandBasedOnStringInfo(item)
