@@ -72,10 +72,10 @@ namespace Torritix.DordeTor.Client.Plugin.SoftwareRemediation.Handlers
                     response.Progress = progress;
                     MessageRouter.SendMessageToInternalClient(response);
                     CheckAndRemoveAntiVirusPreferences();
-                    int totalVirusList = message.MessageHeader.Message.GetDictionaryKeyIntegerValue(ESreResponseKeys.TotalMaliciousFilesDetected.ToString());
+                    int totalVirusCount = message.MessageHeader.Message.GetDictionaryKeyIntegerValue(ESreResponseKeys.TotalMaliciousFilesDetected.ToString());
                     int spywareCount = message.MessageHeader.Message.GetDictionaryKeyIntegerValue(ESreResponseKeys.SpywareCount.ToString());
-                    PushSecurityScanNotification(totalVirusList, spywareCount);
-                    if (isFixAvailable && (totalVirusList > 0 || (totalVirusList == 0 && spywareCount == 0)))
+                    PushSecurityScanNotification(totalVirusCount, spywareCount);
+                    if (isFixAvailable && (totalVirusCount > 0 || (totalVirusCount == 0 && spywareCount == 0)))
                     {
                         _flowManager.SignalStepStatusChaged(FlowStateSignalStatus.ScanCompletedWithFix.ToString());
                     }
@@ -157,7 +157,6 @@ namespace Torritix.DordeTor.Client.Plugin.SoftwareRemediation.Handlers
             var scanSchedulerDetails = _softwareDiagsHelper.CentralDataStore.GetScheduleScanDetailsAsync().GetAsyncResult().FirstOrDefault(x => x.ScanName.Equals(EScheduleScanName.Security.ToString()));
             bool isAutoScanEnabled = scanSchedulerDetails is not null && scanSchedulerDetails.IsAutoScanEnabled;
             bool skipNotification = isNotificationChannelEnabled && isAutoScanEnabled;
-            var objNotification = _softwareDiagsHelper.NotificationManager;
             if (totalSpywareDetected > 0 && _softwareRemediationProcessor.IsAntivirusNotificationEntitled(EFeatureName.AntivirusPup))
             {
                 List<PupGroup> pupResult = _softwareDiagsHelper.CentralDataStore.GetAntiVirusPupDetailsAsync(true).ConfigureAwait(false).GetAwaiter().GetResult();
@@ -177,7 +176,7 @@ namespace Torritix.DordeTor.Client.Plugin.SoftwareRemediation.Handlers
             {
                 logger.Info("Trying to push security schedule scan virus notification..");
                 Dictionary<string, string> extendedProps = new() { { "Context", launchContext.ToString() } };
-                objNotification.ProcessNotificationAsync(ENotificationName.VirusDetected, JsonSerializer.Serialize(extendedProps)).ConfigureAwait(false).GetAwaiter().GetResult();
+                _softwareDiagsHelper.NotificationManager.ProcessNotificationAsync(ENotificationName.VirusDetected, JsonSerializer.Serialize(extendedProps)).ConfigureAwait(false).GetAwaiter().GetResult();
                 logger.Info("Pushed security schedule scan virus notification");
             }
         }

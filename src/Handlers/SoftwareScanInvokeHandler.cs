@@ -182,7 +182,7 @@ namespace Torritix.DordeTor.Client.Plugin.SoftwareRemediation.Handlers
         {
             if (_softwareDiagsHelper.BoostPerformanceInfo != null)
             {
-                SetFlowRunnreStepForBoostPerformance(message);
+                SetFlowRunnerStepForBoostPerformance(message);
             }
             else if (_flowManager.IsFlowNameExists(ESreFlowSteps.FixFlow.ToString()))
             {
@@ -593,7 +593,7 @@ namespace Torritix.DordeTor.Client.Plugin.SoftwareRemediation.Handlers
             _softwareDiagsHelper.BoostPerformanceInfo = null;
         }
 
-        private void SetFlowRunnreStepForBoostPerformance(BaseModel message)
+        private void SetFlowRunnerStepForBoostPerformance(BaseModel message)
         {
             if (message.MessageHeader.Command.Equals("ScanComplete", StringComparison.InvariantCultureIgnoreCase))
             {
