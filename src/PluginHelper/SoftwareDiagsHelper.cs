@@ -204,7 +204,7 @@ namespace Torritix.DordeTor.Client.Plugin.SoftwareRemediation.PluginHelper
                 if (!isSreRunning && SreLaunchPreCheck(srePath))
                 {
                     string sreSession = messageRouter.GetClientSession(EClientSource.SoftwareDiags);
-                    string sreEndpoint = "127.0.0.1:" + _webSocketServerManager.WSSPort.ToString();
+                    string sreEndpoint = PluginConstant.WebSocketUrl + ":" + _webSocketServerManager.WSSPort.ToString();
                     StringBuilder sreParameters = new StringBuilder();
                     logger.Debug($"Launching SRE process from Path: " + srePath);
 
@@ -507,7 +507,7 @@ namespace Torritix.DordeTor.Client.Plugin.SoftwareRemediation.PluginHelper
         private bool IsSreAlreadyRunning()
         {
             bool isSreAlreadyRunning = false;
-            var sreProcess = Process.GetProcessesByName("SRE");
+            var sreProcess = Process.GetProcessesByName(PluginConstant.SreProcessName);
             if (sreProcess.Length > 0)
             {
                 logger.Info($"SRE process is already running.");
